@@ -172,7 +172,7 @@ namespace FastCat.Views.MainViews
             }
             catch { }
             AutoUpdater.CheckForUpdateEvent += AutoUpdaterOnCheckForUpdateEvent;
-            AutoUpdater.Start("https://www.selrinex.com/pc_update.txt");
+            AutoUpdater.Start(Properties.Settings.Default.UpdateUrl);
             toolStripStatusLabel1.Text = "初始化中...";
 
             // System tray icon (persistent so the app keeps running in background)
@@ -731,7 +731,7 @@ namespace FastCat.Views.MainViews
 
         private void 检查更新ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            AutoUpdater.Start("https://www.selrinex.com/pc_update.txt");
+            AutoUpdater.Start(Properties.Settings.Default.UpdateUrl);
         }
 
         // 关于 → 加入Q群：仅公网 IP 归属中国大陆时可见。
@@ -763,7 +763,7 @@ namespace FastCat.Views.MainViews
             {
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
                 var request = (HttpWebRequest)WebRequest.Create(
-                    "https://fastcat-account.welnerio.workers.dev/cdn-cgi/trace");
+                    Properties.Settings.Default.TraceUrl);
                 request.Method = "GET";
                 request.Timeout = 5000;
                 request.ReadWriteTimeout = 5000;
@@ -2477,10 +2477,10 @@ namespace FastCat.Views.MainViews
 
         // ---------------- 测速（直连 Cloudflare，独立于中继） ----------------
         // 并发 HTTP 直连 speed.cloudflare.com，按字节实测下载/上传/延迟。
-        private const string DownUrl = "https://speed.cloudflare.com/__down?bytes=";
-        private const string UpUrl = "https://speed.cloudflare.com/__up";
-        private const string PingHost = "speed.cloudflare.com";
-        private const int PingPort = 443;           // TCP 握手探测端口
+        private static string DownUrl => Properties.Settings.Default.SpeedTestServer + "/__down?bytes=";
+        private static string UpUrl => Properties.Settings.Default.SpeedTestServer + "/__up";
+        private static string PingHost => new Uri(Properties.Settings.Default.SpeedTestServer).Host;
+        private static int PingPort => new Uri(Properties.Settings.Default.SpeedTestServer).Port;   // TCP 握手探测端口
         private const int StStreams = 4;            // 并发流数
         private const int StWarmupMs = 1000;        // TCP/TLS + 慢启动预热
         private const int StMeasureMs = 8000;       // 测量窗口
@@ -2492,6 +2492,14 @@ namespace FastCat.Views.MainViews
 
         private void AddSpeedTestMenu()
         {
+            try
+            {
+                if (MSMain == null) return;
+                var speedTest = new ToolStripMenuItem("测速");
+                speedTest.Click += az;
+                MSMain.Items.Add(speedTest);
+            }
+            catch { }
         }
 
         private void az(object s, EventArgs e) { OpenSpeedTest(); }
@@ -2995,8 +3003,8 @@ namespace FastCat.Views.MainViews
         private Thread _diagThread;
         private volatile bool _diagRunning;
 
-        private const string ServerHost = "selrinex.com";
-        private const int ServerPort = 33301;
+        private static string ServerHost => Properties.Settings.Default.DiagServerHost;
+        private static int ServerPort => Properties.Settings.Default.DiagServerPort;
 
         // ===== 核心日志缓冲 (core) =====
         private static readonly object _diagLogGate = new object();
