@@ -5,6 +5,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.ExceptionServices;
 using System.Threading;
@@ -31,13 +33,55 @@ namespace FastCat.Tests
             Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "powershell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             File.WriteAllText(Path.Combine(Temp, "feed.txt"), "");
             File.WriteAllText(Path.Combine(Temp, "usb.txt"), "");
-            // no remote server: everything points at a closed port until a test starts the servers' stand-in
-            Properties.Settings.Default["UpdateUrl"] = "http://127.0.0.1:9/pc_update.txt";
-            Properties.Settings.Default["TraceUrl"] = "http://127.0.0.1:9/cdn-cgi/trace";
-            Properties.Settings.Default["SpeedTestServer"] = "http://127.0.0.1:9";
-            Properties.Settings.Default["DiagServerHost"] = "127.0.0.1";
-            Properties.Settings.Default["DiagServerPort"] = 9;
+            // the servers' stand-in on 127.0.0.1, its feed naming the program's own version (a quiet start)
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            Port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            Directory.CreateDirectory(Path.Combine(ServerData, "cdn-cgi"));
+            Feed(typeof(MainForm).Assembly.GetName().Version.ToString());
+            var server = Process.Start(new ProcessStartInfo("python3", $"\"{Repo}/stubs/server/server.py\" {Port} \"{ServerData}\"") { UseShellExecute = false });
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
+            for (int i = 0; i < 100; i++)
+            {
+                try { using (new TcpClient("127.0.0.1", Port)) break; }
+                catch { Thread.Sleep(100); }
+            }
+            PointAt(Port);
         }
+
+        public static readonly int Port;
+        public static string ServerData => Path.Combine(Temp, "server");
+
+        /// <summary>Points the program's server settings at 127.0.0.1:port.</summary>
+        public static void PointAt(int port)
+        {
+            Properties.Settings.Default["UpdateUrl"] = $"http://127.0.0.1:{port}/pc_update.txt";
+            Properties.Settings.Default["TraceUrl"] = $"http://127.0.0.1:{port}/cdn-cgi/trace";
+            Properties.Settings.Default["SpeedTestServer"] = $"http://127.0.0.1:{port}";
+            Properties.Settings.Default["DiagServerHost"] = "127.0.0.1";
+            Properties.Settings.Default["DiagServerPort"] = port;
+        }
+
+        /// <summary>The update feed the stand-in serves.</summary>
+        public static void Feed(string version)
+        {
+            File.WriteAllText(Path.Combine(ServerData, "pc_update.txt"),
+                $"<?xml version=\"1.0\"?><item><version>{version}</version><url>http://127.0.0.1:{Port}/FastCatSetup.exe</url><mandatory>false</mandatory></item>");
+        }
+
+        /// <summary>Plugged USB devices (the list the powershell and devcon stand-ins read).</summary>
+        public static void Plug(params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(Temp, "usb.txt"), lines);
+        }
+
+        // Modal windows (message boxes, dialogs) seen while a form runs; OnDialog handles each one
+        // until it returns true, then the window is closed with Reply.
+        public static readonly List<string> Seen = new List<string>();
+        public static Func<Form, bool> OnDialog;
+        public static DialogResult Reply;
+        private static System.Windows.Forms.Timer dialogWatch;
 
         /// <summary>Runs body on a fresh STA thread, as Program.Main runs the form, and rethrows its failure.</summary>
         public static void Run(Action body)
@@ -54,6 +98,20 @@ namespace FastCat.Tests
         public static MainForm Open()
         {
             typeof(AutoUpdater).GetField("CheckForUpdateEvent", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
+            Seen.Clear();
+            OnDialog = null;
+            Reply = DialogResult.No;
+            var handled = new HashSet<Form>();
+            dialogWatch = new System.Windows.Forms.Timer { Interval = 100 };
+            dialogWatch.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().Where(f => f.Modal && !handled.Contains(f)).ToList())
+                {
+                    if (!Seen.Contains(f.Text)) Seen.Add(f.Text);
+                    if (OnDialog == null || OnDialog(f)) { handled.Add(f); f.DialogResult = Reply; }
+                }
+            };
+            dialogWatch.Start();
             var form = new MainForm();
             form.Show();
             Application.DoEvents();
@@ -66,6 +124,8 @@ namespace FastCat.Tests
             var tray = Get<NotifyIcon>(form, "_trayIcon");
             tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "退出").PerformClick();
             Application.DoEvents();
+            dialogWatch.Dispose();
+            foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
         }
 
         /// <summary>Pumps the form's messages until cond holds or ms pass.</summary>
