@@ -495,7 +495,7 @@ namespace FastCat.Views.MainViews
                         foreach (var device in USBListener.AllDevice)
                         {
                             device.State = device.Running ? 0 : 1;
-                            DGVUSBList.Rows.Add(new object[] { device.ID, "已连接", device.VendorName });
+                            DGVUSBList.Rows.Add(new object[] { device.ID, "已连接" });
                         }
                     }
                 }));
