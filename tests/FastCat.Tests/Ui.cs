@@ -1,6 +1,7 @@
 using AutoUpdaterDotNET;
 using FastCat.Views.MainViews;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
@@ -25,6 +26,8 @@ namespace FastCat.Tests
 
         static Ui()
         {
+            // every form leaves its Apple driver watch loops on pool threads: have threads ready for the forms after it
+            ThreadPool.SetMinThreads(200, 200);
             // LocalApplicationData (diag logs, tray marker) in a temporary folder; the stand-ins' files there too
             Directory.CreateDirectory(Temp);
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
@@ -34,10 +37,7 @@ namespace FastCat.Tests
             File.WriteAllText(Path.Combine(Temp, "feed.txt"), "");
             File.WriteAllText(Path.Combine(Temp, "usb.txt"), "");
             // the servers' stand-in on 127.0.0.1, its feed naming the program's own version (a quiet start)
-            var free = new TcpListener(IPAddress.Loopback, 0);
-            free.Start();
-            Port = ((IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            Port = ClosedPort();
             Directory.CreateDirectory(Path.Combine(ServerData, "cdn-cgi"));
             Feed(typeof(MainForm).Assembly.GetName().Version.ToString());
             var server = Process.Start(new ProcessStartInfo("python3", $"\"{Repo}/stubs/server/server.py\" {Port} \"{ServerData}\"") { UseShellExecute = false });
@@ -51,6 +51,16 @@ namespace FastCat.Tests
         }
 
         public static readonly int Port;
+
+        /// <summary>A loopback port nothing listens on.</summary>
+        public static int ClosedPort()
+        {
+            var free = new TcpListener(IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
+        }
         public static string ServerData => Path.Combine(Temp, "server");
 
         /// <summary>Points the program's server settings at 127.0.0.1:port.</summary>
@@ -83,14 +93,27 @@ namespace FastCat.Tests
         public static DialogResult Reply;
         private static System.Windows.Forms.Timer dialogWatch;
 
-        /// <summary>Runs body on a fresh STA thread, as Program.Main runs the form, and rethrows its failure.</summary>
+        // One STA thread runs every test's forms, as Program.Main's thread runs the program's
+        // (Mono's WinForms synchronization context stays with the first UI thread).
+        static readonly BlockingCollection<Action> uiQueue = new BlockingCollection<Action>();
+        static Thread uiThread;
+
+        /// <summary>Runs body on the UI thread and rethrows its failure.</summary>
         public static void Run(Action body)
         {
+            lock (uiQueue)
+            {
+                if (uiThread == null)
+                {
+                    uiThread = new Thread(() => { foreach (Action a in uiQueue.GetConsumingEnumerable()) a(); }) { IsBackground = true };
+                    uiThread.SetApartmentState(ApartmentState.STA);
+                    uiThread.Start();
+                }
+            }
             Exception error = null;
-            var t = new Thread(() => { try { body(); } catch (Exception e) { error = e; } });
-            t.SetApartmentState(ApartmentState.STA);
-            t.Start();
-            Assert.True(t.Join(180000), "UI thread hung");
+            var done = new ManualResetEventSlim();
+            uiQueue.Add(() => { try { body(); } catch (Exception e) { error = e; } finally { done.Set(); } });
+            Assert.True(done.Wait(180000), "UI thread hung");
             if (error != null) ExceptionDispatchInfo.Capture(error).Throw();
         }
 
@@ -121,6 +144,8 @@ namespace FastCat.Tests
         /// <summary>Tray menu 退出: the real exit.</summary>
         public static void Exit(MainForm form)
         {
+            // the update check of Load answered first, so that it reaches no later form
+            Until(() => !Get<bool>(form, "firstStart") || Seen.Count > 0);
             var tray = Get<NotifyIcon>(form, "_trayIcon");
             tray.ContextMenuStrip.Items.Cast<ToolStripItem>().First(i => i.Text == "退出").PerformClick();
             Application.DoEvents();
