@@ -7,6 +7,7 @@ using Xunit;
 namespace FastCat.Tests
 {
     /// <summary>Relay status and device cards through the fastcat_core stand-in (jobs 2 and 3).</summary>
+    [Collection("ui")]
     public class CoreTests
     {
         /// <summary>A relayed connection on the relay port, sending until disposed.</summary>

@@ -10,6 +10,7 @@ using Xunit;
 namespace FastCat.Tests
 {
     /// <summary>Speed test, update check, region rule and self-upload against the servers' stand-in (jobs 6, 8, 9, 11).</summary>
+    [Collection("ui")]
     public class ServerTests
     {
         static ToolStripMenuItem Menu(Form form, params string[] path)

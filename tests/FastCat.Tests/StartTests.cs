@@ -4,6 +4,7 @@ using Xunit;
 
 namespace FastCat.Tests
 {
+    [Collection("ui")]
     public class StartTests
     {
         [Fact]

@@ -18,6 +18,18 @@ using Xunit;
 
 namespace FastCat.Tests
 {
+    /// <summary>Every test class runs in this collection; after the last one the servers' stand-in stops and the temporary folder goes.</summary>
+    [CollectionDefinition("ui")]
+    public class Cleanup : ICollectionFixture<Cleanup>, IDisposable
+    {
+        public static Process Server;
+
+        public void Dispose()
+        {
+            try { Server?.Kill(); Server?.WaitForExit(2000); Directory.Delete(Ui.Temp, true); } catch { }
+        }
+    }
+
     /// <summary>Runs MainForm as Program does, on an STA thread, with the stand-ins of stubs/ wired in.</summary>
     static class Ui
     {
@@ -41,7 +53,7 @@ namespace FastCat.Tests
             Directory.CreateDirectory(Path.Combine(ServerData, "cdn-cgi"));
             Feed(typeof(MainForm).Assembly.GetName().Version.ToString());
             var server = Process.Start(new ProcessStartInfo("python3", $"\"{Repo}/stubs/server/server.py\" {Port} \"{ServerData}\"") { UseShellExecute = false });
-            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { server.Kill(); } catch { } };
+            Cleanup.Server = server;
             for (int i = 0; i < 100; i++)
             {
                 try { using (new TcpClient("127.0.0.1", Port)) break; }

@@ -6,6 +6,7 @@ using Xunit;
 namespace FastCat.Tests
 {
     /// <summary>PnP detection cards and the devcon device list over the plugged-device list (jobs 4 and 13).</summary>
+    [Collection("ui")]
     public class UsbTests
     {
         const string Iphone = @"USB\VID_05AC&PID_12A8\00008110ABCDEF0123456789";
