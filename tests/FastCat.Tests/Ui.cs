@@ -191,11 +191,6 @@ namespace FastCat.Tests
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
 
-        public static void Set(object target, string field, object value)
-        {
-            target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-        }
-
         public static IEnumerable<Control> All(Control root)
         {
             foreach (Control c in root.Controls)

@@ -11,6 +11,7 @@ namespace FastCat.Utils.USBUtils
     {
         public static List<USBDeviceModel> AllDevice = new List<USBDeviceModel>();
         private static Thread listenThread;
+        private static readonly object gate = new object();
 
         public static void Refresh()
         {
@@ -19,7 +20,7 @@ namespace FastCat.Utils.USBUtils
 
         public static void Start()
         {
-            lock (typeof(USBListener))
+            lock (gate)
             {
                 if (listenThread != null) return;
                 listenThread = new Thread(() =>
