@@ -15,12 +15,6 @@ namespace FastCat.Tests
     [Collection("ui")]
     public class LocalTests
     {
-        static ToolStripMenuItem Menu(Form form, string top, string item)
-        {
-            return form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(i => i.Text == top)
-                .DropDownItems.Cast<ToolStripMenuItem>().First(i => i.Text == item);
-        }
-
         static void AssertColor(int r, int g, int b, Color c) { Assert.Equal(Color.FromArgb(r, g, b).ToArgb(), c.ToArgb()); }
 
         [Fact]
@@ -34,12 +28,12 @@ namespace FastCat.Tests
                     Ui.Call(form, "OnCoreLine", "rndis-host", "rndis adapter index 3 appeared");
                     Application.DoEvents();
                     Func<Control> card = () => Ui.Get<FlowLayoutPanel>(form, "deviceList").Controls[0];
-                    Menu(form, "主题", "浅色").PerformClick();
+                    Ui.Menu(form, "主题", "浅色").PerformClick();
                     AssertColor(244, 246, 249, form.BackColor);
                     AssertColor(255, 255, 255, Ui.Get<Panel>(form, "uiSpeedCard").BackColor);
                     AssertColor(30, 34, 40, Ui.Label(form, "uiTitle").ForeColor);
                     AssertColor(248, 250, 252, card().BackColor);
-                    Menu(form, "主题", "深色").PerformClick();
+                    Ui.Menu(form, "主题", "深色").PerformClick();
                     AssertColor(15, 17, 21, form.BackColor);
                     AssertColor(26, 29, 36, Ui.Get<Panel>(form, "uiSpeedCard").BackColor);
                     AssertColor(230, 232, 235, Ui.Label(form, "uiTitle").ForeColor);

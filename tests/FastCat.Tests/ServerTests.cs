@@ -13,13 +13,6 @@ namespace FastCat.Tests
     [Collection("ui")]
     public class ServerTests
     {
-        static ToolStripMenuItem Menu(Form form, params string[] path)
-        {
-            var item = form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(i => i.Text == path[0]);
-            foreach (string p in path.Skip(1)) item = item.DropDownItems.Cast<ToolStripMenuItem>().First(i => i.Text == p);
-            return item;
-        }
-
         static double Number(string text) { return double.Parse(Regex.Match(text, @"[\d.]+").Value); }
 
         [Fact]
@@ -40,7 +33,7 @@ namespace FastCat.Tests
                         result = labels;
                         return true;
                     };
-                    Menu(form, "测速").PerformClick();
+                    Ui.Menu(form, "测速").PerformClick();
                     Assert.Equal("测速完成", result[3]);
                     Assert.True(Number(result[0]) > 0 && Number(result[1]) > 0, string.Join(" | ", result));
                     Assert.True((double)Ui.Call(form, "MeasurePing") > 0);
@@ -81,7 +74,7 @@ namespace FastCat.Tests
                     Assert.NotNull(typeof(USBListener).GetField("listenThread", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null));
                     Assert.Single(Ui.Get<DataGridView>(form, "DGVUSBList").Rows.Cast<DataGridViewRow>());
                     Assert.Empty(Ui.Seen);
-                    Menu(form, "功能", "检查更新").PerformClick();
+                    Ui.Menu(form, "功能", "检查更新").PerformClick();
                     Assert.True(Ui.Until(() => Ui.Seen.Contains("已经是最新版")));
                 }
                 finally { Ui.Exit(form); Ui.Plug(); }
@@ -123,9 +116,9 @@ namespace FastCat.Tests
                 var form = Ui.Open();
                 try
                 {
-                    Menu(form, "帮助").ShowDropDown();
-                    Assert.True(Ui.Until(() => Menu(form, "帮助", "加入Q群").Available));
-                    Menu(form, "帮助").HideDropDown();
+                    Ui.Menu(form, "帮助").ShowDropDown();
+                    Assert.True(Ui.Until(() => Ui.Menu(form, "帮助", "加入Q群").Available));
+                    Ui.Menu(form, "帮助").HideDropDown();
                 }
                 finally { Ui.Exit(form); }
             });
@@ -153,7 +146,7 @@ namespace FastCat.Tests
                 try
                 {
                     Assert.True(Ui.Until(() => Ui.Label(form, "lblStatusPill").Text == "运行中"));
-                    Menu(form, "日志诊断", "上传本机诊断日志到服务器").PerformClick();
+                    Ui.Menu(form, "日志诊断", "上传本机诊断日志到服务器").PerformClick();
                     Assert.True(Ui.Until(() => Directory.Exists(uploads) && Directory.GetFiles(uploads).Length == 1));
                     string sent = File.ReadAllText(Directory.GetFiles(uploads)[0]);
                     Assert.Contains("X-Fastcat-Platform: windows", sent);

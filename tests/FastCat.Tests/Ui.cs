@@ -191,6 +191,14 @@ namespace FastCat.Tests
             return (T)target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(target);
         }
 
+        /// <summary>A menu item by its path of texts from the menu bar.</summary>
+        public static ToolStripMenuItem Menu(Form form, params string[] path)
+        {
+            var item = form.MainMenuStrip.Items.Cast<ToolStripMenuItem>().First(i => i.Text == path[0]);
+            foreach (string p in path.Skip(1)) item = item.DropDownItems.Cast<ToolStripMenuItem>().First(i => i.Text == p);
+            return item;
+        }
+
         public static IEnumerable<Control> All(Control root)
         {
             foreach (Control c in root.Controls)
