@@ -57,6 +57,9 @@ namespace FastCat.Tests
             {
                 if (File.Exists(marker)) File.Delete(marker);
                 var form = Ui.Open();
+                int loads = 0;
+                form.Load += (s, e) => loads++;
+                var tray = Ui.Get<NotifyIcon>(form, "_trayIcon");
                 Assert.True(Ui.Until(() => Listening(33300) && Ui.Label(form, "lblStatusPill").Text == "运行中"));
                 form.Close();
                 Application.DoEvents();
@@ -65,8 +68,11 @@ namespace FastCat.Tests
                 Assert.True(File.Exists(marker));
 
                 File.Delete(marker);
-                Ui.Get<NotifyIcon>(form, "_trayIcon").ContextMenuStrip.Items[0].PerformClick();   // 显示主界面
+                tray.ContextMenuStrip.Items[0].PerformClick();   // 显示主界面
+                Application.DoEvents();
                 Assert.True(form.Visible);
+                Assert.Same(tray, Ui.Get<NotifyIcon>(form, "_trayIcon"));   // 同一个仪表盘，Load 没有重跑
+                Assert.Equal(0, loads);
                 form.Close();
                 Assert.False(form.Visible);
                 Assert.False(File.Exists(marker));   // 提示只出现一次

@@ -235,7 +235,6 @@ namespace FastCat.Views.MainViews
             if (WindowState == FormWindowState.Minimized)
             {
                 this.Hide();
-                ShowInTaskbar = false;
             }
         }
 
@@ -243,7 +242,6 @@ namespace FastCat.Views.MainViews
         {
             this.Show();
             WindowState = FormWindowState.Normal;
-            ShowInTaskbar = true;
             Activate();
         }
 
@@ -660,7 +658,6 @@ namespace FastCat.Views.MainViews
             {
                 e.Cancel = true;
                 this.Hide();
-                ShowInTaskbar = false;
                 if (_trayIcon != null && !_trayHintShown)
                 {
                     _trayHintShown = true;
