@@ -1,4 +1,6 @@
 using FastCat.Utils.USBUtils;
+using System;
+using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -118,6 +120,14 @@ namespace FastCat.Tests
                 {
                     Ui.Menu(form, "帮助").ShowDropDown();
                     Assert.True(Ui.Until(() => Ui.Menu(form, "帮助", "加入Q群").Available));
+                    // Mono 打不开网址：Process.Start 抛 Win32Exception，说明点击走到了打开群链接
+                    Assert.Throws<Win32Exception>(() => Ui.Menu(form, "帮助", "加入Q群").PerformClick());
+
+                    File.WriteAllText(trace, "ip=127.0.0.1\nloc=US\n");
+                    Ui.Menu(form, "帮助").ShowDropDown();
+                    Ui.Until(() => false, 1000);
+                    Assert.False(Ui.Menu(form, "帮助", "加入Q群").Available);
+                    Ui.Call(form, "加入Q群ToolStripMenuItem_Click", null, EventArgs.Empty);   // 隐藏时点击无动作
                     Ui.Menu(form, "帮助").HideDropDown();
                 }
                 finally { Ui.Exit(form); }
@@ -125,8 +135,6 @@ namespace FastCat.Tests
             try
             {
                 var type = typeof(FastCat.Views.MainViews.MainForm);
-                File.WriteAllText(trace, "ip=127.0.0.1\nloc=US\n");
-                Assert.False((bool)Ui.Call(type, "IsChinaPublicIp"));
                 File.WriteAllText(trace, "");
                 Assert.False((bool)Ui.Call(type, "IsChinaPublicIp"));
                 Ui.PointAt(Ui.ClosedPort());

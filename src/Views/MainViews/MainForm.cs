@@ -734,7 +734,7 @@ namespace FastCat.Views.MainViews
         // 关于 → 加入Q群：仅公网 IP 归属中国大陆时可见。
         private void 加入Q群ToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            if (!加入Q群ToolStripMenuItem.Visible) return;
+            if (!加入Q群ToolStripMenuItem.Available) return;
             System.Diagnostics.Process.Start("https://qm.qq.com/cgi-bin/qm/qr?k=QQ_GROUP_KEY_PLACEHOLDER&jump_from=webapi");
         }
 
