@@ -1,7 +1,7 @@
 #!/bin/sh
 # Starts FastCat on Linux under Mono with the stand-ins of stubs/ wired in: builds it, runs the
 # servers' stand-in on 127.0.0.1 and points the program's settings at it, sets the core's
-# device feed and the plugged-device list, puts the powershell stand-in first on PATH.
+# device feed and the plugged-device list, puts the Windows programs' stand-ins first on PATH.
 # Without a DISPLAY it opens the dashboard in Xvfb.
 set -e
 stubs=$(cd "$(dirname "$0")" && pwd)
@@ -12,7 +12,7 @@ port="${FASTCAT_SERVER_PORT:-18080}"
 mkdir -p "$state/server/cdn-cgi"
 export FASTCAT_CORE_FEED="${FASTCAT_CORE_FEED:-$state/core_feed.txt}"
 export FASTCAT_USB_DEVICES="${FASTCAT_USB_DEVICES:-$state/usb_devices.txt}"
-export PATH="$stubs/powershell:$PATH"
+export PATH="$stubs/windows:$PATH"
 touch "$FASTCAT_CORE_FEED" "$FASTCAT_USB_DEVICES"
 
 # the update feed names the program's own version, so the start is quiet

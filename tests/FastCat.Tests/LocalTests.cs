@@ -141,24 +141,29 @@ namespace FastCat.Tests
             bool fresh = Registry.LocalMachine.OpenSubKey(made) == null;
             if (!fresh) made = usb + @"\VID_05AC&PID_12A8";
             string msi = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "AppleMobileDeviceSupport64.msi");
+            string log = Path.Combine(Ui.Temp, "windows.log");
             Registry.LocalMachine.CreateSubKey(usb + @"\VID_05AC&PID_12A8").Dispose();
             try
             {
                 Ui.Run(() =>
                 {
+                    Color back = Color.Empty;
+                    Func<string, Func<Form, bool>> press = text => f => { back = f.BackColor; f.Controls.OfType<Button>().First(b => b.Text == text).PerformClick(); return false; };
                     Directory.CreateDirectory(Path.GetDirectoryName(msi));
                     File.WriteAllText(msi, "msi");
+                    File.WriteAllText(log, "");
+                    Ui.OnDialog = f => f.Text != "安装 Apple 设备驱动" || press("立即安装")(f);
                     var form = Ui.Open();
-                    try { Assert.True(Ui.Until(() => Ui.Seen.Contains("安装 Apple 设备驱动"))); }
+                    try { Assert.True(Ui.Until(() => Ui.Seen.Contains("驱动已安装"), 30000), string.Join(",", Ui.Seen)); }
                     finally { Ui.Exit(form); }
+                    Assert.Contains("msiexec.exe /i \"" + msi + "\"", File.ReadAllText(log));
+                    Assert.Contains("pnputil.exe /scan-devices", File.ReadAllText(log));
 
                     File.Delete(msi);
                     form = Ui.Open();
                     try
                     {
                         Assert.True(Ui.Until(() => Ui.Seen.Contains("缺少 Apple 设备驱动")));
-                        Color back = Color.Empty;
-                        Func<string, Func<Form, bool>> press = text => f => { back = f.BackColor; f.Controls.OfType<Button>().First(b => b.Text == text).PerformClick(); return false; };
                         Ui.OnDialog = press("立即安装");
                         Assert.Equal(DialogResult.Yes, AppleDriverDialog.ShowInstallPrompt(form, true));
                         AssertColor(15, 17, 21, back);

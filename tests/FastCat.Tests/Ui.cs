@@ -45,7 +45,8 @@ namespace FastCat.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Temp, "data"));
             Environment.SetEnvironmentVariable("FASTCAT_CORE_FEED", Path.Combine(Temp, "feed.txt"));
             Environment.SetEnvironmentVariable("FASTCAT_USB_DEVICES", Path.Combine(Temp, "usb.txt"));
-            Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "powershell") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
+            Environment.SetEnvironmentVariable("FASTCAT_WINDOWS_LOG", Path.Combine(Temp, "windows.log"));
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(Repo, "stubs", "windows") + Path.PathSeparator + Environment.GetEnvironmentVariable("PATH"));
             File.WriteAllText(Path.Combine(Temp, "feed.txt"), "");
             File.WriteAllText(Path.Combine(Temp, "usb.txt"), "");
             // the servers' stand-in on 127.0.0.1, its feed naming the program's own version (a quiet start)
@@ -102,7 +103,7 @@ namespace FastCat.Tests
         // until it returns true, then the window is closed with Reply.
         public static readonly List<string> Seen = new List<string>();
         public static Func<Form, bool> OnDialog;
-        public static DialogResult Reply;
+        public static DialogResult Reply = DialogResult.No;
         private static System.Windows.Forms.Timer dialogWatch;
 
         // One STA thread runs every test's forms, as Program.Main's thread runs the program's
@@ -134,8 +135,6 @@ namespace FastCat.Tests
         {
             typeof(AutoUpdater).GetField("CheckForUpdateEvent", BindingFlags.Static | BindingFlags.NonPublic).SetValue(null, null);
             Seen.Clear();
-            OnDialog = null;
-            Reply = DialogResult.No;
             var handled = new HashSet<Form>();
             dialogWatch = new System.Windows.Forms.Timer { Interval = 100 };
             dialogWatch.Tick += (s, e) =>
@@ -163,6 +162,8 @@ namespace FastCat.Tests
             Application.DoEvents();
             dialogWatch.Dispose();
             foreach (Form f in Application.OpenForms.Cast<Form>().ToList()) f.Dispose();
+            OnDialog = null;
+            Reply = DialogResult.No;
         }
 
         /// <summary>Pumps the form's messages until cond holds or ms pass.</summary>
