@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
 
@@ -84,17 +85,23 @@ namespace FastCat.Tests
             });
         }
 
+        /// <summary>An upload from a phone, while the UI thread runs on as the program's does.</summary>
         static string Post(string head, string body)
         {
-            using (var client = new TcpClient("127.0.0.1", 33300))
+            var post = Task.Run(() =>
             {
-                var s = client.GetStream();
-                byte[] b = Encoding.UTF8.GetBytes(body);
-                byte[] h = Encoding.UTF8.GetBytes("POST /upload HTTP/1.1\r\nHost: pc\r\n" + head + "Content-Length: " + b.Length + "\r\n\r\n");
-                s.Write(h, 0, h.Length);
-                s.Write(b, 0, b.Length);
-                return new StreamReader(s).ReadToEnd();
-            }
+                using (var client = new TcpClient("127.0.0.1", 33300))
+                {
+                    var s = client.GetStream();
+                    byte[] b = Encoding.UTF8.GetBytes(body);
+                    byte[] h = Encoding.UTF8.GetBytes("POST /upload HTTP/1.1\r\nHost: pc\r\n" + head + "Content-Length: " + b.Length + "\r\n\r\n");
+                    s.Write(h, 0, h.Length);
+                    s.Write(b, 0, b.Length);
+                    return new StreamReader(s).ReadToEnd();
+                }
+            });
+            Ui.Until(() => post.IsCompleted);
+            return post.Result;
         }
 
         [Fact]
@@ -110,6 +117,9 @@ namespace FastCat.Tests
                     Assert.True(Ui.Until(() => Listening(33300)));
                     Ui.Until(() => false, 300);
                     foreach (string f in Directory.GetFiles(dir)) File.Delete(f);   // 探测连接也会落盘
+                    string old = Path.Combine(dir, "20200101-000000__android__old__127.0.0.1.log");
+                    using (var f = File.Create(old)) f.SetLength(65L << 20);
+                    File.SetLastWriteTimeUtc(old, new DateTime(2020, 1, 1));
                     string reply = Post("X-Fastcat-Platform: android\r\nX-Fastcat-Device: Pixel 7/测试\r\nX-Fastcat-Device-Id: abc123\r\nX-Fastcat-Transport: usb\r\n", "日志第一行\n第二行");
                     Assert.StartsWith("HTTP/1.1 200 OK", reply);
                     Assert.EndsWith("\r\n\r\nOK", reply);
@@ -119,6 +129,7 @@ namespace FastCat.Tests
                     Assert.Contains("device_id           : abc123", saved);
                     Assert.Contains("windows_devices_now : rndis_host:if4{USB/等待连接/检测中}", saved);
                     Assert.EndsWith("---- CLIENT BODY ----" + Environment.NewLine + "日志第一行\n第二行" + Environment.NewLine, saved);
+                    Assert.False(File.Exists(old));   // 目录总量超限，最旧的先删
 
                     Assert.StartsWith("HTTP/1.1 200 OK", Post("", ""));
                     string bare = File.ReadAllText(Directory.GetFiles(dir, "*__unknown__device__127.0.0.1.log").Single());

@@ -2996,6 +2996,7 @@ namespace FastCat.Views.MainViews
         // 手机端诊断组件把日志以 HTTP POST 上传到本机 0.0.0.0:33300，
         // Windows 端连同当前设备列表一起落盘到诊断日志目录。
         private const int DiagPort = 33300;
+        private const long DiagDirMaxBytes = 64L * 1024 * 1024;
         private TcpListener _diagListener;
         private Thread _diagThread;
         private volatile bool _diagRunning;
@@ -3189,6 +3190,10 @@ namespace FastCat.Views.MainViews
                 string ts = DateTime.Now.ToString("yyyyMMdd-HHmmss", CultureInfo.InvariantCulture);
                 string name = ts + "__" + Sanitize(platform) + "__" + Sanitize(device) + "__" + Sanitize(clientIp) + ".log";
                 string file = Path.Combine(dir, name);
+                // 诊断目录总量有上限：超出的部分从最旧的日志删起
+                long kept = 0;
+                foreach (FileInfo old in new DirectoryInfo(dir).GetFiles("*.log").OrderByDescending(f => f.LastWriteTimeUtc))
+                    if ((kept += old.Length) > DiagDirMaxBytes) try { old.Delete(); } catch { }
                 StringBuilder sb = new StringBuilder();
                 sb.AppendLine("==== FASTCAT DIAG UPLOAD ====");
                 sb.AppendLine("received_by_windows : " + SafeMachineName());
@@ -3276,6 +3281,7 @@ namespace FastCat.Views.MainViews
         {
             try
             {
+                if (InvokeRequired) return (string)Invoke(new Func<string>(ConnectedDevicesSummary));
                 if (devices == null || devices.Count == 0) return "(无)";
                 var parts = new List<string>();
                 foreach (var kv in devices)
