@@ -1,6 +1,7 @@
 using FastCat.Views.MainViews;
 using Microsoft.Win32;
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
@@ -153,20 +154,24 @@ namespace FastCat.Tests
             if (!fresh) made = usb + @"\VID_05AC&PID_12A8";
             string msi = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "drivers", "AppleMobileDeviceSupport64.msi");
             string log = Path.Combine(Ui.Temp, "windows.log");
-            Registry.LocalMachine.CreateSubKey(usb + @"\VID_05AC&PID_12A8").Dispose();
+            Registry.LocalMachine.CreateSubKey(usb + @"\VID_05AC&PID_12A8\00008110ABCDEF01\Control").Dispose();   // 插着
             try
             {
                 Ui.Run(() =>
                 {
                     Color back = Color.Empty;
-                    Func<string, Func<Form, bool>> press = text => f => { back = f.BackColor; f.Controls.OfType<Button>().First(b => b.Text == text).PerformClick(); return false; };
+                    var pressed = new Stopwatch();
+                    long stall = 0;
+                    Func<string, Func<Form, bool>> press = text => f => { back = f.BackColor; pressed.Restart(); f.Controls.OfType<Button>().First(b => b.Text == text).PerformClick(); return false; };
                     Directory.CreateDirectory(Path.GetDirectoryName(msi));
                     File.WriteAllText(msi, "msi");
                     File.WriteAllText(log, "");
                     Ui.OnDialog = f => f.Text != "安装 Apple 设备驱动" || press("立即安装")(f);
                     var form = Ui.Open();
-                    try { Assert.True(Ui.Until(() => Ui.Seen.Contains("驱动已安装"), 30000), string.Join(",", Ui.Seen)); }
+                    Func<bool> installed = () => { if (pressed.IsRunning) stall = Math.Max(stall, pressed.ElapsedMilliseconds); pressed.Reset(); return Ui.Seen.Contains("驱动已安装"); };
+                    try { Assert.True(Ui.Until(installed, 30000), string.Join(",", Ui.Seen)); }
                     finally { Ui.Exit(form); }
+                    Assert.InRange(stall, 0, 3000);   // 安装在后台跑，窗口不卡
                     Assert.Contains("msiexec.exe /i \"" + msi + "\"", File.ReadAllText(log));
                     Assert.Contains("pnputil.exe /scan-devices", File.ReadAllText(log));
 

@@ -1130,7 +1130,6 @@ namespace FastCat.Views.MainViews
                     {
                         iosHintShown = true;
                         MaybeOfferAmdsInstall();
-                        break;
                     }
                 }
                 catch (Exception ex) { LogIOS("AmdsWatchLoop: " + ex.Message); }
@@ -1369,7 +1368,7 @@ namespace FastCat.Views.MainViews
                     if (bundled)
                     {
                         if (AppleDriverDialog.ShowInstallPrompt(this, darkTheme) == DialogResult.Yes)
-                            InstallAmdsSilent(msi);
+                            ThreadPool.QueueUserWorkItem(_ => InstallAmdsSilent(msi));
                     }
                     else
                     {
@@ -1521,8 +1520,9 @@ namespace FastCat.Views.MainViews
 
         private bool IsAppleDeviceConnected()
         {
-            // Registry check: any USB enum entry with Apple's VID_05AC
-            // (iPhone, iPad, iPod ... all share it).
+            // Registry check: a USB enum entry with Apple's VID_05AC
+            // (iPhone, iPad, iPod ... all share it) that is plugged in now:
+            // the enum keeps past devices too, only present ones have the volatile Control subkey.
             try
             {
                 using (Microsoft.Win32.RegistryKey usbKey =
@@ -1531,8 +1531,11 @@ namespace FastCat.Views.MainViews
                     if (usbKey == null) return false;
                     foreach (string vid in usbKey.GetSubKeyNames())
                     {
-                        if (vid.StartsWith(APPLE_USB_VID, StringComparison.OrdinalIgnoreCase))
-                            return true;
+                        if (!vid.StartsWith(APPLE_USB_VID, StringComparison.OrdinalIgnoreCase)) continue;
+                        using (Microsoft.Win32.RegistryKey vidKey = usbKey.OpenSubKey(vid))
+                            foreach (string inst in vidKey.GetSubKeyNames())
+                                using (Microsoft.Win32.RegistryKey control = vidKey.OpenSubKey(inst + @"\Control"))
+                                    if (control != null) return true;
                     }
                 }
             }
