@@ -301,8 +301,6 @@ namespace FastCat.Views.MainViews
                                 USBListener.Start();
                                 //刷新列表
                                 DGVUSBList_Refresh();
-                                startCore();
-                                StartIOSBridge();
 
                             }
 
@@ -318,8 +316,6 @@ namespace FastCat.Views.MainViews
                         USBListener.Start();
                         //刷新列表
                         DGVUSBList_Refresh();
-                        startCore();
-                        StartIOSBridge();
 
                     }
                     else { 
@@ -1723,9 +1719,13 @@ namespace FastCat.Views.MainViews
                     "'" + PhoneVidPattern + "' } | " +
                     "ForEach-Object { $_.InstanceId }";
                 var psi = new ProcessStartInfo { FileName = "powershell", Arguments = "-NoProfile -Command \"" + ps + "\"", CreateNoWindow = true, UseShellExecute = false, RedirectStandardOutput = true };
-                var proc = Process.Start(psi);
-                string outp = proc.StandardOutput.ReadToEnd();
-                proc.WaitForExit(5000);
+                string outp;
+                using (var proc = Process.Start(psi))
+                {
+                    var read = proc.StandardOutput.ReadToEndAsync();
+                    if (!proc.WaitForExit(5000)) proc.Kill();
+                    outp = read.Result;
+                }
                 foreach (string line in outp.Split('\n'))
                 {
                     var m = Regex.Match(line.Trim(), @"^USB\\VID_([0-9A-Fa-f]{4})&PID_[0-9A-Fa-f]{4}\\(\S+)$", RegexOptions.IgnoreCase);
