@@ -2496,18 +2496,18 @@ namespace FastCat.Views.MainViews
             {
                 if (MSMain == null) return;
                 var speedTest = new ToolStripMenuItem("测速");
-                speedTest.Click += az;
+                speedTest.Click += SpeedTestMenu_Click;
                 MSMain.Items.Add(speedTest);
             }
             catch { }
         }
 
-        private void az(object s, EventArgs e) { OpenSpeedTest(); }
+        private void SpeedTestMenu_Click(object s, EventArgs e) { OpenSpeedTest(); }
 
         private void OpenSpeedTest()
         {
             var dlg = new Form { Text = "测速", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, ClientSize = new Size(360, 240), BackColor = Color.FromArgb(15, 17, 21) };
-            var lblDownRes = new Label { Text = "↓  --", ForeColor = Color.FromArgb(74, 222, 128), Font = new Font(FF, 22f, FontStyle.Bold), AutoSize = true, Location = new Point(28, 28) };
+            var lblDownRes = new Label { Text = "↓  --", ForeColor = CGreen, Font = new Font(FF, 22f, FontStyle.Bold), AutoSize = true, Location = new Point(28, 28) };
             var lblUpRes = new Label { Text = "↑  --", ForeColor = Color.FromArgb(230, 232, 235), Font = new Font(FF, 22f, FontStyle.Bold), AutoSize = true, Location = new Point(28, 78) };
             var lblPingRes = new Label { Text = "延迟  --", ForeColor = Color.FromArgb(139, 143, 150), Font = new Font(FF, 12f), AutoSize = true, Location = new Point(28, 130) };
             var lblStatus = new Label { Text = "点击“开始”测速", ForeColor = Color.FromArgb(139, 143, 150), Font = new Font(FF, 9f), AutoSize = true, Location = new Point(28, 162) };
@@ -2656,13 +2656,13 @@ namespace FastCat.Views.MainViews
         /// </summary>
         private double MeasureUpload(Action<double> onProgress)
         {
-            long[] streamRate = new long[2];
+            long[] streamRate = new long[StUpStreams];
             bool stop = false;
             byte[] payload = new byte[65536];
             new Random().NextBytes(payload);
 
-            var threads = new Thread[2];
-            for (int i = 0; i < 2; i++)
+            var threads = new Thread[StUpStreams];
+            for (int i = 0; i < StUpStreams; i++)
             {
                 int idx = i;
                 threads[i] = new Thread(() =>
@@ -2706,20 +2706,20 @@ namespace FastCat.Views.MainViews
             {
                 Thread.Sleep(300);
                 long peak = 0; int hit = 0;
-                for (int i = 0; i < 2; i++)
+                for (int i = 0; i < StUpStreams; i++)
                 {
                     long r = Interlocked.Read(ref streamRate[i]);
                     peak += r; if (r > 0) hit++;
                 }
                 if (peak > 0) onProgress.Invoke(peak * 8.0 / 1e6);
                 // 两流都有峰值且已满 6s：提前结束，直接用这两路峰值相加
-                if (sw.ElapsedMilliseconds > 6000 && hit == 2) break;
+                if (sw.ElapsedMilliseconds > 6000 && hit == StUpStreams) break;
             }
             stop = true;
             foreach (var th in threads) { try { th.Join(4000); } catch { } }
 
             long totalRate = 0;
-            for (int i = 0; i < 2; i++) totalRate += Interlocked.Read(ref streamRate[i]);
+            for (int i = 0; i < StUpStreams; i++) totalRate += Interlocked.Read(ref streamRate[i]);
             return totalRate * 8.0 / 1e6;
         }
 
@@ -2944,7 +2944,7 @@ namespace FastCat.Views.MainViews
                     }
                     g.DrawLine(pen, P(38f, 18f).X, P(38f, 18f).Y, P(42f, 26f).X, P(42f, 26f).Y);
                     g.DrawLine(pen, P(62f, 18f).X, P(62f, 18f).Y, P(58f, 26f).X, P(58f, 26f).Y);
-                    using (var eye = new SolidBrush(Color.FromArgb(74, 222, 128)))
+                    using (var eye = new SolidBrush(CGreen))
                     {
                         float r = 4.5f * u;
                         g.FillEllipse(eye, P(41f, 33f).X - r / 2f, P(41f, 33f).Y - r / 2f, r, r);
