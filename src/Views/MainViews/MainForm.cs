@@ -1603,7 +1603,7 @@ namespace FastCat.Views.MainViews
         #region DashboardUI
 
         // 深色/浅色调色板
-        private const string FF = "Microsoft YaHei UI";
+        private const string FontName = "Microsoft YaHei UI";
         private Color CBg = Color.FromArgb(15, 17, 21);
         private Color CCard = Color.FromArgb(26, 29, 36);
         private Color CCard2 = Color.FromArgb(33, 37, 46);
@@ -1650,9 +1650,9 @@ namespace FastCat.Views.MainViews
             stack.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
 
             var header = new Panel { Dock = DockStyle.Top, Height = 60, BackColor = CBg };
-            uiTitle = new Label { Text = "有线快猫", ForeColor = CWhite, Font = new Font(FF, 17f, FontStyle.Bold), AutoSize = true, Location = new Point(2, 4) };
-            uiSub = new Label { Text = "电脑端 · USB 网络共享", ForeColor = CGray, Font = new Font(FF, 9f), AutoSize = true, Location = new Point(3, 36) };
-            lblStatusPill = new Label { Text = "启动中", ForeColor = Color.White, BackColor = COrange, Font = new Font(FF, 9f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Size = new Size(80, 28), Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            uiTitle = new Label { Text = "有线快猫", ForeColor = CWhite, Font = new Font(FontName, 17f, FontStyle.Bold), AutoSize = true, Location = new Point(2, 4) };
+            uiSub = new Label { Text = "电脑端 · USB 网络共享", ForeColor = CGray, Font = new Font(FontName, 9f), AutoSize = true, Location = new Point(3, 36) };
+            lblStatusPill = new Label { Text = "启动中", ForeColor = Color.White, BackColor = COrange, Font = new Font(FontName, 9f, FontStyle.Bold), TextAlign = ContentAlignment.MiddleCenter, Size = new Size(80, 28), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             lblStatusPill.Location = new Point(header.Width - 80, 8);
             header.Resize += (s, e) => { lblStatusPill.Location = new Point(header.Width - lblStatusPill.Width, 8); Round(lblStatusPill, 14); };
             header.Controls.Add(uiTitle); header.Controls.Add(uiSub); header.Controls.Add(lblStatusPill);
@@ -1660,15 +1660,15 @@ namespace FastCat.Views.MainViews
             var speed = new Panel { Dock = DockStyle.Top, Height = 130, BackColor = CCard, Margin = new Padding(0, 12, 0, 0) };
             uiSpeedCard = speed;
             speed.Resize += (s, e) => Round(speed, 16);
-            lblDown = new Label { Text = "↓ 0 B/s", ForeColor = CGreen, Font = new Font(FF, 18f, FontStyle.Bold), AutoSize = true, Location = new Point(20, 16) };
-            lblUp = new Label { Text = "↑ 0 B/s", ForeColor = CWhite, Font = new Font(FF, 18f, FontStyle.Bold), AutoSize = true, Location = new Point(210, 16) };
-            lblAgg = new Label { Text = "累计 ↓ 0 B  ↑ 0 B   ·   运行 00:00", ForeColor = CGray, Font = new Font(FF, 9f), AutoSize = true, Location = new Point(20, 56) };
+            lblDown = new Label { Text = "↓ 0 B/s", ForeColor = CGreen, Font = new Font(FontName, 18f, FontStyle.Bold), AutoSize = true, Location = new Point(20, 16) };
+            lblUp = new Label { Text = "↑ 0 B/s", ForeColor = CWhite, Font = new Font(FontName, 18f, FontStyle.Bold), AutoSize = true, Location = new Point(210, 16) };
+            lblAgg = new Label { Text = "累计 ↓ 0 B  ↑ 0 B   ·   运行 00:00", ForeColor = CGray, Font = new Font(FontName, 9f), AutoSize = true, Location = new Point(20, 56) };
             sparkPanel = new Panel { BackColor = CCard, Location = new Point(16, 80), Height = 40, Anchor = AnchorStyles.Top | AnchorStyles.Left | AnchorStyles.Right };
             sparkPanel.Paint += SparkPaint;
             speed.Controls.Add(lblDown); speed.Controls.Add(lblUp); speed.Controls.Add(lblAgg); speed.Controls.Add(sparkPanel);
             speed.Resize += (s, e) => sparkPanel.Width = speed.Width - 32;
 
-            lblDevCount = new Label { Text = "已连接设备 (0)", ForeColor = CGray, Font = new Font(FF, 9f, FontStyle.Bold), AutoSize = true, Margin = new Padding(2, 16, 0, 8), Dock = DockStyle.Top };
+            lblDevCount = new Label { Text = "已连接设备 (0)", ForeColor = CGray, Font = new Font(FontName, 9f, FontStyle.Bold), AutoSize = true, Margin = new Padding(2, 16, 0, 8), Dock = DockStyle.Top };
             deviceList = new DoubleBufferedFlow { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = true, BackColor = CBg };
             // 设备卡片宽度随窗口变化而调整
             deviceList.Resize += (s, e) => ResizeRows();
@@ -1695,9 +1695,9 @@ namespace FastCat.Views.MainViews
             watchdog.Start();
 
             // 1 秒刷新设备卡的"已连接"时长 + Android 卡片状态
-            var t1 = new System.Windows.Forms.Timer { Interval = 1000 };
-            t1.Tick += (s, e) => { RefreshDurations(); RefreshPhoneCards(); };
-            t1.Start();
+            var cardTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+            cardTimer.Tick += (s, e) => { RefreshDurations(); RefreshPhoneCards(); };
+            cardTimer.Start();
 
             // 设备检测走 PnP：每 3s 读一次系统里真实插着的 iPhone/Android，
             // 卡片集合严格等于插着的设备 —— 拔掉就立刻消失。
@@ -1760,14 +1760,14 @@ namespace FastCat.Views.MainViews
             { devices.Remove(k); changed = true; }
 
             // 2) Android：为插着的设备建卡
-            var plugged = new HashSet<string>(androidIds.Select(NS));
+            var plugged = new HashSet<string>(androidIds.Select(NormalizeSerial));
             foreach (string pserial in plugged) EnsurePhoneCard(pserial);
             // 3) 收敛：移除已拔出的 phone 卡 + 该设备的一切状态痕迹
-            foreach (string serial in devices.Keys.Where(k => k.StartsWith("phone:") && !plugged.Contains(SerialOfKey(k))).ToList())
+            foreach (string key in devices.Keys.Where(k => k.StartsWith("phone:") && !plugged.Contains(SerialOfKey(k))).ToList())
             {
-                string s = SerialOfKey(serial);
-                devices.Remove(serial);
-                phoneConnected.Remove(s); phoneSince.Remove(s); phoneStopped.Remove(s); adbReady.Remove(s); xferLast.Remove(s);
+                string serial = SerialOfKey(key);
+                devices.Remove(key);
+                phoneConnected.Remove(serial); phoneSince.Remove(serial); phoneStopped.Remove(serial); adbReady.Remove(serial); xferLast.Remove(serial);
                 changed = true;
             }
             if (changed) RenderDevices();
@@ -1921,7 +1921,7 @@ namespace FastCat.Views.MainViews
             var mt = RxAoaXfer.Match(line);
             if (mt.Success)
             {
-                string ser = NS(mt.Groups[1].Value);
+                string ser = NormalizeSerial(mt.Groups[1].Value);
                 long dn = long.Parse(mt.Groups[2].Value), up = long.Parse(mt.Groups[3].Value);
                 var now = DateTime.Now;
                 XferSample prev;
@@ -1973,7 +1973,7 @@ namespace FastCat.Views.MainViews
         }
 
         /// <summary>设备序列号的化简 key：去掉前后空格并转小写，避免同一机型落到不同字典项产生幽灵卡。</summary>
-        private static string NS(string s) => (s ?? "").Trim().ToLowerInvariant();
+        private static string NormalizeSerial(string s) => (s ?? "").Trim().ToLowerInvariant();
 
         /// <summary>
         /// Android 设备卡片：尚无该设备时建卡（"连接中"），
@@ -1981,12 +1981,12 @@ namespace FastCat.Views.MainViews
         /// </summary>
         private void EnsurePhoneCard(string serial)
         {
-            string key = NS(serial);
+            string key = NormalizeSerial(serial);
             if (key.Length == 0) return;
-            string kk = "phone:" + key;
-            if (!devices.ContainsKey(kk))
+            string cardKey = "phone:" + key;
+            if (!devices.ContainsKey(cardKey))
             {
-                devices[kk] = new Dev { transport = "USB", name = AoaName(key), rank = 2 };
+                devices[cardKey] = new Dev { transport = "USB", name = AoaName(key), rank = 2 };
                 if (!phoneSince.ContainsKey(key)) phoneSince[key] = DateTime.Now;
                 RenderDevices();
             }
@@ -1995,7 +1995,7 @@ namespace FastCat.Views.MainViews
         /// <summary>relay 报告该 phone 已连通，亮起绿。</summary>
         private void MarkPhoneConnected(string serial)
         {
-            string k = NS(serial);
+            string k = NormalizeSerial(serial);
             if (k.Length == 0) return;
             phoneConnected.Add(k);
             phoneSince.Remove(k);
@@ -2006,7 +2006,7 @@ namespace FastCat.Views.MainViews
         /// <summary>relay 报告连接结束，短暂显示“连接中”后回到“未连接”。</summary>
         private void MarkPhoneDisconnected(string serial)
         {
-            string k = NS(serial);
+            string k = NormalizeSerial(serial);
             if (k.Length == 0) return;
             phoneConnected.Remove(k);
             phoneSince[k] = DateTime.Now;
@@ -2017,7 +2017,7 @@ namespace FastCat.Views.MainViews
         /// </summary>
         private void MarkPhoneStopped(string serial)
         {
-            string k = NS(serial);
+            string k = NormalizeSerial(serial);
             if (k.Length == 0) return;
             phoneConnected.Remove(k);
             phoneStopped.Add(k);
@@ -2059,22 +2059,22 @@ namespace FastCat.Views.MainViews
             }
 
             // 中继只报告总速度：扣掉已有逐机型速度的卡片，余量均分给走 ADB 网关的已连接卡片。
-            var underRate = new List<Dev>();
-            double adbDown = 0, adbUp = 0;
+            var adbCards = new List<Dev>();
+            double knownDown = 0, knownUp = 0;
             foreach (var kv in devices)
             {
                 if (!kv.Key.StartsWith("phone:")) continue;
                 Dev d = kv.Value; string ser = SerialOfKey(kv.Key);
-                if (d.rank >= 3 && adbReady.Contains(ser) && !phoneConnected.Contains(ser)) { underRate.Add(d); continue; }   // 走 ADB 网关
-                if (d.rank >= 3) { adbDown += d.downRate; adbUp += d.upRate; }                                                 // 已有逐机型速度
+                if (d.rank >= 3 && adbReady.Contains(ser) && !phoneConnected.Contains(ser)) { adbCards.Add(d); continue; }   // 走 ADB 网关
+                if (d.rank >= 3) { knownDown += d.downRate; knownUp += d.upRate; }                                            // 已有逐机型速度
             }
-            if (underRate.Count > 0)
+            if (adbCards.Count > 0)
             {
                 bool fresh = (DateTime.Now - lastRelayRateAt).TotalSeconds <= 6;   // 中继停了就别沿用旧速度
-                double remDown = fresh ? Math.Max(0, relayTotalDown - adbDown) : 0;
-                double remUp = fresh ? Math.Max(0, relayTotalUp - adbUp) : 0;
-                long eachDown = (long)(remDown / underRate.Count), eachUp = (long)(remUp / underRate.Count);
-                foreach (Dev d in underRate)
+                double remDown = fresh ? Math.Max(0, relayTotalDown - knownDown) : 0;
+                double remUp = fresh ? Math.Max(0, relayTotalUp - knownUp) : 0;
+                long eachDown = (long)(remDown / adbCards.Count), eachUp = (long)(remUp / adbCards.Count);
+                foreach (Dev d in adbCards)
                 {
                     if (d.downRate != eachDown || d.upRate != eachUp) { d.downRate = eachDown; d.upRate = eachUp; changed = true; }
                 }
@@ -2111,7 +2111,7 @@ namespace FastCat.Views.MainViews
             var ma = RxAdbUp.Match(line);
             if (ma.Success)
             {
-                string ser = NS(ma.Groups[1].Value);
+                string ser = NormalizeSerial(ma.Groups[1].Value);
                 adbReady.Add(ser);
                 phoneStopped.Remove(ser);
                 EnsurePhoneCard(ser);
@@ -2120,7 +2120,7 @@ namespace FastCat.Views.MainViews
             var mg = RxAdbGone.Match(line);
             if (mg.Success)
             {
-                string ser = NS(mg.Groups[1].Value);
+                string ser = NormalizeSerial(mg.Groups[1].Value);
                 adbReady.Remove(ser);
                 MarkPhoneDisconnected(ser);
                 return;
@@ -2370,7 +2370,7 @@ namespace FastCat.Views.MainViews
             foreach (Control old in oldRows) old.Dispose();
             if (devices.Count == 0)
             {
-                deviceList.Controls.Add(new Label { Text = "暂无设备 · 用数据线连接手机并开启共享", ForeColor = CGray, Font = new Font(FF, 9f), AutoSize = true, Margin = new Padding(4, 8, 0, 0) });
+                deviceList.Controls.Add(new Label { Text = "暂无设备 · 用数据线连接手机并开启共享", ForeColor = CGray, Font = new Font(FontName, 9f), AutoSize = true, Margin = new Padding(4, 8, 0, 0) });
             }
             else
             {
@@ -2394,10 +2394,10 @@ namespace FastCat.Views.MainViews
             bool apple = (d.platform ?? d.transport) == "iOS";
             var icon = new IconCircle { Size = new Size(38, 38), Location = new Point(14, 12), BackColor = CCard2, Ring = apple ? Color.FromArgb(120, 140, 160) : CGreen, Glyph = apple ? "" : "A", IsApple = apple };
             bool showSub = d.rank >= 3 && d.connectedAt.HasValue;
-            var title = new Label { Text = d.name, ForeColor = CWhite, Font = new Font(FF, 11f, FontStyle.Bold), AutoSize = true, Location = new Point(62, showSub ? 11 : 21) };
-            var sub = new Label { Text = showSub ? DevSubText(d) : "", ForeColor = CGray, Font = new Font(FF, 8.5f), AutoSize = true, Location = new Point(63, 34), Visible = showSub };
-            var dot = new Label { Text = "●", ForeColor = stateColor, Font = new Font(FF, 9f), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
-            var state = new Label { Text = stateText, ForeColor = stateColor, Font = new Font(FF, 9f, FontStyle.Bold), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            var title = new Label { Text = d.name, ForeColor = CWhite, Font = new Font(FontName, 11f, FontStyle.Bold), AutoSize = true, Location = new Point(62, showSub ? 11 : 21) };
+            var sub = new Label { Text = showSub ? DevSubText(d) : "", ForeColor = CGray, Font = new Font(FontName, 8.5f), AutoSize = true, Location = new Point(63, 34), Visible = showSub };
+            var dot = new Label { Text = "●", ForeColor = stateColor, Font = new Font(FontName, 9f), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
+            var state = new Label { Text = stateText, ForeColor = stateColor, Font = new Font(FontName, 9f, FontStyle.Bold), AutoSize = true, Anchor = AnchorStyles.Top | AnchorStyles.Right };
             row.Controls.Add(icon);
             row.Controls.Add(title);
             row.Controls.Add(sub);
@@ -2507,11 +2507,11 @@ namespace FastCat.Views.MainViews
         private void OpenSpeedTest()
         {
             var dlg = new Form { Text = "测速", FormBorderStyle = FormBorderStyle.FixedDialog, StartPosition = FormStartPosition.CenterParent, MaximizeBox = false, MinimizeBox = false, ClientSize = new Size(360, 240), BackColor = Color.FromArgb(15, 17, 21) };
-            var lblDownRes = new Label { Text = "↓  --", ForeColor = CGreen, Font = new Font(FF, 22f, FontStyle.Bold), AutoSize = true, Location = new Point(28, 28) };
-            var lblUpRes = new Label { Text = "↑  --", ForeColor = Color.FromArgb(230, 232, 235), Font = new Font(FF, 22f, FontStyle.Bold), AutoSize = true, Location = new Point(28, 78) };
-            var lblPingRes = new Label { Text = "延迟  --", ForeColor = Color.FromArgb(139, 143, 150), Font = new Font(FF, 12f), AutoSize = true, Location = new Point(28, 130) };
-            var lblStatus = new Label { Text = "点击“开始”测速", ForeColor = Color.FromArgb(139, 143, 150), Font = new Font(FF, 9f), AutoSize = true, Location = new Point(28, 162) };
-            var btn = new Button { Text = "开始", ForeColor = Color.White, BackColor = Color.FromArgb(33, 37, 46), FlatStyle = FlatStyle.Flat, Font = new Font(FF, 10f, FontStyle.Bold), Size = new Size(304, 36), Location = new Point(28, 190), Cursor = Cursors.Hand };
+            var lblDownRes = new Label { Text = "↓  --", ForeColor = CGreen, Font = new Font(FontName, 22f, FontStyle.Bold), AutoSize = true, Location = new Point(28, 28) };
+            var lblUpRes = new Label { Text = "↑  --", ForeColor = Color.FromArgb(230, 232, 235), Font = new Font(FontName, 22f, FontStyle.Bold), AutoSize = true, Location = new Point(28, 78) };
+            var lblPingRes = new Label { Text = "延迟  --", ForeColor = Color.FromArgb(139, 143, 150), Font = new Font(FontName, 12f), AutoSize = true, Location = new Point(28, 130) };
+            var lblStatus = new Label { Text = "点击“开始”测速", ForeColor = Color.FromArgb(139, 143, 150), Font = new Font(FontName, 9f), AutoSize = true, Location = new Point(28, 162) };
+            var btn = new Button { Text = "开始", ForeColor = Color.White, BackColor = Color.FromArgb(33, 37, 46), FlatStyle = FlatStyle.Flat, Font = new Font(FontName, 10f, FontStyle.Bold), Size = new Size(304, 36), Location = new Point(28, 190), Cursor = Cursors.Hand };
             btn.FlatAppearance.BorderSize = 0;
             dlg.Controls.Add(lblDownRes); dlg.Controls.Add(lblUpRes); dlg.Controls.Add(lblPingRes); dlg.Controls.Add(lblStatus); dlg.Controls.Add(btn);
 
