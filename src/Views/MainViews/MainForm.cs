@@ -399,14 +399,14 @@ namespace FastCat.Views.MainViews
 
         private void uSBIDWebSiteToolStripMenuItem_Click(object sender, EventArgs e)
         {
-            string exchangeRatesUrl = "http://www.linux-usb.org/usb.ids";
+            string url = "http://www.linux-usb.org/usb.ids";
 
             string browser;
             if (BrowserSelector.ModernBrowser(out browser))
             {
                 try
                 {
-                    Process.Start(browser, exchangeRatesUrl);
+                    Process.Start(browser, url);
                 }
                 catch { }
             }
@@ -416,7 +416,7 @@ namespace FastCat.Views.MainViews
 
                 try
                 {
-                    Process.Start(exchangeRatesUrl);
+                    Process.Start(url);
                 }
                 catch { }
 
@@ -533,11 +533,11 @@ namespace FastCat.Views.MainViews
         {
             if (e.Data != null)
             {
-                string str = "";
-                Process obj = sender as Process;
-                installDriverMap.TryGetValue(obj.Id.ToString(), out str);
-                Console.WriteLine("p_OutputDataReceived map id:" + obj.Id.ToString() + " str:" + str + " data:" + e.Data);
-                this.Invoke(ReadStdOutput, new object[] { e.Data, str });
+                string id = "";
+                Process process = sender as Process;
+                installDriverMap.TryGetValue(process.Id.ToString(), out id);
+                Console.WriteLine("p_OutputDataReceived map id:" + process.Id.ToString() + " str:" + id + " data:" + e.Data);
+                this.Invoke(ReadStdOutput, new object[] { e.Data, id });
             }
         }
 
@@ -545,11 +545,11 @@ namespace FastCat.Views.MainViews
         {
             if (e.Data != null)
             {
-                string str = "";
-                Process obj = sender as Process;
-                installDriverMap.TryGetValue(obj.Id.ToString(), out str);
-                Console.WriteLine("p_ErrorDataReceived map id:" + obj.Id.ToString() + " str:" + str + " data:" + e.Data);
-                this.Invoke(ReadErrOutput, new object[] { e.Data, str });
+                string id = "";
+                Process process = sender as Process;
+                installDriverMap.TryGetValue(process.Id.ToString(), out id);
+                Console.WriteLine("p_ErrorDataReceived map id:" + process.Id.ToString() + " str:" + id + " data:" + e.Data);
+                this.Invoke(ReadErrOutput, new object[] { e.Data, id });
             }
         }
 
@@ -1569,13 +1569,12 @@ namespace FastCat.Views.MainViews
             p.StartInfo.StandardErrorEncoding = Encoding.UTF8;
             p.StartInfo.WorkingDirectory = AppDomain.CurrentDomain.BaseDirectory;
             p.EnableRaisingEvents = true;
-            String capturedTag = tag;
-            p.OutputDataReceived += (s, e) => { if (e.Data != null) { LogIOS("[" + capturedTag + "] " + e.Data); OnChildLine(capturedTag, e.Data); } };
-            p.ErrorDataReceived += (s, e) => { if (e.Data != null) { LogIOS("[" + capturedTag + "][err] " + e.Data); OnChildLine(capturedTag, e.Data); } };
+            p.OutputDataReceived += (s, e) => { if (e.Data != null) { LogIOS("[" + tag + "] " + e.Data); OnChildLine(tag, e.Data); } };
+            p.ErrorDataReceived += (s, e) => { if (e.Data != null) { LogIOS("[" + tag + "][err] " + e.Data); OnChildLine(tag, e.Data); } };
             p.Exited += (s, e) => {
                 int code = -1;
                 try { code = p.ExitCode; } catch { }
-                LogIOS("[" + capturedTag + "] exited code=" + code);
+                LogIOS("[" + tag + "] exited code=" + code);
             };
             p.Start();
             p.BeginOutputReadLine();
@@ -3229,14 +3228,14 @@ namespace FastCat.Views.MainViews
             {
                 try
                 {
-                    var ns = new ProcessStartInfo
+                    var psi = new ProcessStartInfo
                     {
                         FileName = "netsh",
                         Arguments = "advfirewall firewall add rule name=\"FastCat Diag 33300\" dir=in action=allow protocol=TCP localport=" + DiagPort,
                         CreateNoWindow = true, UseShellExecute = false,
                         RedirectStandardOutput = true, RedirectStandardError = true
                     };
-                    Process.Start(ns).WaitForExit(5000);
+                    Process.Start(psi).WaitForExit(5000);
                 }
                 catch { }
             });
